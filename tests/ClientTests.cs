@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using MascotGirlClient;
+using MascotServerStub;
 using UnityCommandLineParser;
 using UnityEngine;
 using Xunit;
@@ -15,6 +16,13 @@ namespace MascotGirlClient.Tests
 {
     public class ClientTests : IDisposable
     {
+        private static readonly Lazy<MascotServer> server_ = new Lazy<MascotServer>(() =>
+        {
+            var server = new MascotServer(55007);
+            server.Start();
+            return server;
+        });
+
         private ClientControlUI ui_;
 
         /// <summary>
@@ -22,6 +30,7 @@ namespace MascotGirlClient.Tests
         /// </summary>
         private ClientControlUI scene(bool withServer, bool startLocal)
         {
+            if (withServer) _ = server_.Value;
             typeof(ClientControlUI).GetField("startLocal_", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             Player.Start();
             ui_ = ClientScene.Build();
@@ -90,6 +99,106 @@ namespace MascotGirlClient.Tests
             Assert.False(ui.SettingParent.activeSelf);
             ClientScene.Handle(ui, "/back");
             Assert.True(ui.ControlParent.activeSelf);
+        }
+
+        //=============================================================
+        //  映像
+        //=============================================================
+        [Fact]
+        public void StartLocalPutsAFrameOnTheRenderer()
+        {
+            var ui = scene(true, true);
+            Assert.True(runUntil(() => (ui.RawVideo.TargetRenderer.material.mainTexture as Texture2D)?.GetRawTextureData() != null));
+            Assert.Equal(512 * 512 * 4, ((Texture2D)ui.RawVideo.TargetRenderer.material.mainTexture).GetRawTextureData().Length);
+            Assert.False(ui.ConnectButton.interactable);
+        }
+
+        [Fact]
+        public void FrameReachesARenderTextureThroughBlit()
+        {
+            var ui = scene(true, false);
+            var target = new RenderTexture(512, 512, 0);
+            ui.RawVideo.TargetTexture = target;
+            CommandLineParser.Run(new[] { "-start_local" });
+            Assert.True(runUntil(() => target.GetRawTextureData() != null));
+            Assert.Equal(512 * 512 * 4, target.GetRawTextureData().Length);
+            Assert.Same(target, ui.RawVideo.TargetRenderer.material.mainTexture);
+        }
+
+        //=============================================================
+        //  会話
+        //=============================================================
+        [Fact]
+        public void ReplyIsRevealedInStepWithItsVoice()
+        {
+            var ui = scene(true, true);
+            var clock = Stopwatch.StartNew();
+            ClientScene.Handle(ui, "hello");
+            Assert.False(ui.MessageInputField.interactable);
+
+            double first_shown = 0;
+            bool partial = false;
+            Assert.True(runUntil(() =>
+            {
+                if (first_shown == 0 && ui.MessageText.text != "") first_shown = clock.Elapsed.TotalSeconds;
+                partial |= ui.MessageText.text.Length > 1 && ui.MessageText.text.Length < 15;
+                return ui.MessageText.text == "You said: hello";
+            }));
+            double revealed = clock.Elapsed.TotalSeconds - first_shown;
+            // The voice follows 0.1 s of silence and lasts 1.5 s, one tenth a text element.
+            Assert.True(first_shown > 0.1, $"shown at {first_shown}");
+            Assert.InRange(revealed, 1.2, 2.0);
+            Assert.True(partial);
+            Assert.True(runUntil(() => ui.MessageInputField.interactable));
+            Assert.Equal("", ui.MessageInputField.text);
+        }
+
+        [Fact]
+        public void UrlRulesAndAnUnreachableServer()
+        {
+            var ui = scene(true, true);
+            var errors = new StringWriter();
+            var standard_error = Console.Error;
+            Console.SetError(errors);
+            try
+            {
+                ui.OnChangedHttpUrl("http://localhost:1");
+                ClientScene.Handle(ui, "lost");
+                Assert.True(runUntil(() => ui.MessageInputField.interactable));
+                Assert.Contains("refused", errors.ToString());
+                Assert.Equal("", ui.MessageText.text);
+            }
+            finally
+            {
+                Console.SetError(standard_error);
+            }
+
+            ui.OnChangedHttpUrl("http://localhost:55007/");
+            Assert.True(talk("slash"));
+            // Empty: the default at once, and again after a restart reads the saved "".
+            ui.OnChangedHttpUrl("");
+            Assert.True(talk("empty"));
+            Player.Quit();
+            ui = scene(true, true);
+            Assert.Equal("", ui.HttpUrl);
+            Assert.True(talk("restarted"));
+        }
+
+        [Fact]
+        public void VoiceInputIsSentAndListensAgain()
+        {
+            var ui = scene(true, true);
+            ClientScene.Handle(ui, "/voice");
+            Assert.False(ui.MessageInputField.interactable);
+            ClientScene.Handle(ui, "spoken");
+            Assert.Equal("spoken", ui.MessageInputField.text);
+            Assert.True(runUntil(() => ui.MessageText.text == "You said: spoken" && ui.MessageInputField.text == ""));
+
+            // Still locked, and the next phrase is heard, not typed.
+            ClientScene.Handle(ui, "again");
+            Assert.False(ui.MessageInputField.interactable);
+            Assert.Equal("again", ui.MessageInputField.text);
+            Assert.True(runUntil(() => ui.MessageText.text == "You said: again"));
         }
     }
 }
