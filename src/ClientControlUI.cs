@@ -251,6 +251,8 @@ namespace MascotGirlClient
         {
             // Cleared first so a dictation result during the request is ignored.
             textFinished_ = false;
+            // The previous reply is dropped so Update cannot finish it again during the request.
+            message_ = null;
             // 送信中はUI更新を止める
             changeInteractables(false);
 

@@ -24,7 +24,7 @@ namespace MascotGirlClient
         // 終了フラグ
         private bool isExit_ = false;
         // サーバに繋がっていれば true
-        public bool IsRunning { get { return dataSize_ >= 0 && isExit_ == false; } }
+        public bool IsRunning { get { return reader_ != null && isExit_ == false; } }
 
         // 内部データ量
         public int BufferedLength { get { return bufferList_.Count; } }

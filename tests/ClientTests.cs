@@ -200,5 +200,35 @@ namespace MascotGirlClient.Tests
             Assert.Equal("again", ui.MessageInputField.text);
             Assert.True(runUntil(() => ui.MessageText.text == "You said: again"));
         }
+
+        //=============================================================
+        //  接続ボタンと二通目
+        //=============================================================
+        [Fact]
+        public void ConnectStartsAudioAndVideoThenTurnsOff()
+        {
+            var ui = scene(true, false);
+            // Audio runs a while first, as it does before any click.
+            Thread.Sleep(100);
+            Assert.True(ui.ConnectButton.interactable);
+            ClientScene.Handle(ui, "/connect");
+            Assert.True(ui.RawAudioComponent.IsRunning);
+            Assert.True(ui.RawVideo.IsRunning);
+            Player.Frame();
+            Assert.False(ui.ConnectButton.interactable);
+        }
+
+        [Fact]
+        public void SecondMessageStaysLockedUntilItsReplyIsWhole()
+        {
+            var ui = scene(true, true);
+            Assert.True(talk("one"));
+            ClientScene.Handle(ui, "two");
+            Assert.True(runUntil(() =>
+            {
+                Assert.True(ui.MessageText.text == "You said: two" || ui.MessageInputField.interactable == false);
+                return ui.MessageText.text == "You said: two";
+            }));
+        }
     }
 }
