@@ -28,9 +28,9 @@ namespace MascotGirlClient.Tests
         /// <summary>
         /// シーンを作り、start_local の有無を決める
         /// </summary>
-        private ClientControlUI scene(bool withServer, bool startLocal)
+        private ClientControlUI scene(bool startLocal)
         {
-            if (withServer) _ = server_.Value;
+            _ = server_.Value;
             typeof(ClientControlUI).GetField("startLocal_", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             Player.Start();
             ui_ = ClientScene.Build();
@@ -74,7 +74,7 @@ namespace MascotGirlClient.Tests
         [Fact]
         public void SettingsPanelOpensClosesAndSavesTheUrl()
         {
-            var ui = scene(false, false);
+            var ui = scene(false);
             Assert.False(ui.SettingParent.activeSelf);
             ClientScene.Handle(ui, "/settings");
             Assert.True(ui.SettingParent.activeSelf);
@@ -85,14 +85,14 @@ namespace MascotGirlClient.Tests
             Assert.False(ui.SettingParent.activeSelf);
 
             Player.Quit();
-            ui = scene(false, false);
+            ui = scene(false);
             Assert.Equal("http://localhost:55007/", ui.HttpUrlInputField.text);
         }
 
         [Fact]
         public void BackPanelHidesAndShowsTheControls()
         {
-            var ui = scene(false, false);
+            var ui = scene(false);
             ClientScene.Handle(ui, "/back");
             Assert.False(ui.ControlParent.activeSelf);
             ClientScene.Handle(ui, "/settings");
@@ -107,7 +107,7 @@ namespace MascotGirlClient.Tests
         [Fact]
         public void StartLocalPutsAFrameOnTheRenderer()
         {
-            var ui = scene(true, true);
+            var ui = scene(true);
             Assert.True(runUntil(() => (ui.RawVideo.TargetRenderer.material.mainTexture as Texture2D)?.GetRawTextureData() != null));
             Assert.Equal(512 * 512 * 4, ((Texture2D)ui.RawVideo.TargetRenderer.material.mainTexture).GetRawTextureData().Length);
             Assert.False(ui.ConnectButton.interactable);
@@ -116,7 +116,7 @@ namespace MascotGirlClient.Tests
         [Fact]
         public void FrameReachesARenderTextureThroughBlit()
         {
-            var ui = scene(true, false);
+            var ui = scene(false);
             var target = new RenderTexture(512, 512, 0);
             ui.RawVideo.TargetTexture = target;
             CommandLineParser.Run(new[] { "-start_local" });
@@ -131,7 +131,7 @@ namespace MascotGirlClient.Tests
         [Fact]
         public void ReplyIsRevealedInStepWithItsVoice()
         {
-            var ui = scene(true, true);
+            var ui = scene(true);
             var clock = Stopwatch.StartNew();
             ClientScene.Handle(ui, "hello");
             Assert.False(ui.MessageInputField.interactable);
@@ -156,7 +156,7 @@ namespace MascotGirlClient.Tests
         [Fact]
         public void UrlRulesAndAnUnreachableServer()
         {
-            var ui = scene(true, true);
+            var ui = scene(true);
             var errors = new StringWriter();
             var standard_error = Console.Error;
             Console.SetError(errors);
@@ -179,7 +179,7 @@ namespace MascotGirlClient.Tests
             ui.OnChangedHttpUrl("");
             Assert.True(talk("empty"));
             Player.Quit();
-            ui = scene(true, true);
+            ui = scene(true);
             Assert.Equal("", ui.HttpUrl);
             Assert.True(talk("restarted"));
         }
@@ -187,7 +187,7 @@ namespace MascotGirlClient.Tests
         [Fact]
         public void VoiceInputIsSentAndListensAgain()
         {
-            var ui = scene(true, true);
+            var ui = scene(true);
             ClientScene.Handle(ui, "/voice");
             Assert.False(ui.MessageInputField.interactable);
             ClientScene.Handle(ui, "spoken");
@@ -207,7 +207,7 @@ namespace MascotGirlClient.Tests
         [Fact]
         public void ConnectStartsAudioAndVideoThenTurnsOff()
         {
-            var ui = scene(true, false);
+            var ui = scene(false);
             // Audio runs a while first, as it does before any click.
             Thread.Sleep(100);
             Assert.True(ui.ConnectButton.interactable);
@@ -221,7 +221,7 @@ namespace MascotGirlClient.Tests
         [Fact]
         public void SecondMessageStaysLockedUntilItsReplyIsWhole()
         {
-            var ui = scene(true, true);
+            var ui = scene(true);
             Assert.True(talk("one"));
             ClientScene.Handle(ui, "two");
             Assert.True(runUntil(() =>
