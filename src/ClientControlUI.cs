@@ -95,7 +95,7 @@ namespace MascotGirlClient
         // 表示終了時刻
         private float messageEndTime_;
         // 音声読み上げ待ち状態
-        private bool audioWait_ = false;
+        private volatile bool audioWait_ = false;
         // 音声入力した時 true
         private bool audioDetect_ = false;
 
@@ -298,8 +298,8 @@ namespace MascotGirlClient
 
                 //メッセージ受け取り
                 SendMessageResponse response = JsonUtility.FromJson<SendMessageResponse>(webRequest.downloadHandler.text);
-                // When success is false the text flag stays false and the wait loop below does not
-                // end.
+                // When success is false there is no reply to show, so the wait loop below ends at
+                // once.
                 if (response.success)
                 {
                     MessageText.text = "";
@@ -312,10 +312,10 @@ namespace MascotGirlClient
                     // 表示終了時刻
                     messageEndTime_ = response.end - response.start;
 
-                    // 音声入力を受け取るまで待つ
-                    audioWait_ = true;
                     // Cleared so an old detection cannot start the new reply's timing early.
                     audioDetect_ = false;
+                    // 音声入力を受け取るまで待つ
+                    audioWait_ = true;
 
                     // 音声開始チェック
                     if (RawAudioComponent.GetComponent<ClientControlCheckAudio>() == null)
@@ -325,6 +325,10 @@ namespace MascotGirlClient
                         var check = RawAudioComponent.gameObject.AddComponent<ClientControlCheckAudio>() as ClientControlCheckAudio;
                         check.ControlUI = this;
                     }
+                }
+                else
+                {
+                    textFinished_ = true;
                 }
             }
 
@@ -404,7 +408,8 @@ namespace MascotGirlClient
                 int length = info.LengthInTextElements;
                 //表示完了までのパーセンテージ
                 int textIndex = (int)(length * (Time.time - messageStartTime_) / (messageEndTime_ - messageStartTime_)) + 1;
-                if (textIndex < length)
+                // A reply whose voice has no length is shown whole at once.
+                if (textIndex < length && messageEndTime_ > messageStartTime_)
                 {
                     //表示文字更新
                     MessageText.text = info.SubstringByTextElements(0, textIndex);
@@ -437,8 +442,9 @@ namespace MascotGirlClient
             // nothing.
             if (audioWait_ == false) return;
 
-            audioWait_ = false;
+            // Detection is set first, so Update never sees the wait over without it.
             audioDetect_ = true;
+            audioWait_ = false;
         }
 
         //=============================================================

@@ -38,27 +38,36 @@ namespace MascotGirlClient
             // audio system has run once.
             while (dataSize_ < 0)
             {
+                // 待つ間に開放されたら終了
+                if (isExit_) return;
                 System.Threading.Thread.Sleep(1);
             }
             // One block holds one audio-callback frame count of mono samples.
             float[] buf = new float[dataSize_];
 
             // Each loop blocks on the pipe until a whole block of 16-bit samples arrives.
-            while (reader_ != null && isExit_ == false)
+            try
             {
-                for (int i = 0; i < dataSize_; ++i)
+                while (reader_ != null && isExit_ == false)
                 {
-                    // -1.0～1.0に正規化
-                    buf[i] = reader_.ReadInt16() / 32768f;
-                }
+                    for (int i = 0; i < dataSize_; ++i)
+                    {
+                        // -1.0～1.0に正規化
+                        buf[i] = reader_.ReadInt16() / 32768f;
+                    }
 
-                // The same lock is taken by OnAudioFilterRead, which reads and removes samples
-                // from this list.
-                lock (bufferList_)
-                {
-                    // AddRange copies the values, so buf can be reused for the next block.
-                    bufferList_.AddRange(buf);
+                    // The same lock is taken by OnAudioFilterRead, which reads and removes samples
+                    // from this list.
+                    lock (bufferList_)
+                    {
+                        // AddRange copies the values, so buf can be reused for the next block.
+                        bufferList_.AddRange(buf);
+                    }
                 }
+            }
+            catch (System.Exception) when (isExit_)
+            {
+                // 開放時に閉じたパイプの読み込みは例外で終わる
             }
         }
 
@@ -129,11 +138,12 @@ namespace MascotGirlClient
         /// </summary>
         void OnDestroy()
         {
-            // The thread checks this flag only between blocks; Join waits until a pending read
-            // returns.
+            // The thread checks this flag between blocks; closing the reader ends a pending read,
+            // so Join does not wait for the server.
             isExit_ = true;
             if (thread_ != null)
             {
+                reader_.Close();
                 thread_.Join();
                 thread_ = null;
             }

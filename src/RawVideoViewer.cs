@@ -23,6 +23,8 @@ namespace MascotGirlClient
         private byte[] buffer_;
         // 受信スレッド
         private Thread thread_;
+        // 終了フラグ
+        private bool isExit_ = false;
 
         // 映像を受け始めていれば true
         public bool IsRunning { get { return reader_ != null; } }
@@ -32,12 +34,21 @@ namespace MascotGirlClient
         /// </summary>
         private void mainThread()
         {
-            while (IsRunning)
+            try
             {
-                // One frame is 512 x 512 RGBA pixels, 4 bytes each, for 1,048,576 bytes.
-                var buf = reader_.ReadBytes(512 * 512 * 4);
-                // Whole-array swap, so Update always sees a complete frame buffer.
-                buffer_ = buf;
+                while (IsRunning)
+                {
+                    // One frame is 512 x 512 RGBA pixels, 4 bytes each, for 1,048,576 bytes.
+                    var buf = reader_.ReadBytes(512 * 512 * 4);
+                    // A short array means the pipe has ended, so no part frame is kept.
+                    if (buf.Length < 512 * 512 * 4) break;
+                    // Whole-array swap, so Update always sees a complete frame buffer.
+                    buffer_ = buf;
+                }
+            }
+            catch (System.Exception) when (isExit_)
+            {
+                // 開放時に閉じたパイプの読み込みは例外で終わる
             }
         }
 
@@ -130,11 +141,19 @@ namespace MascotGirlClient
         /// </summary>
         void OnDestroy()
         {
+            isExit_ = true;
             if (reader_ != null)
             {
                 reader_.Close();
                 reader_.Dispose();
                 reader_ = null;
+            }
+
+            // 閉じたパイプで受信スレッドが終わるのを待つ
+            if (thread_ != null)
+            {
+                thread_.Join();
+                thread_ = null;
             }
         }
     }

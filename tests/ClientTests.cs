@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Reflection;
 using System.Threading;
 using MascotGirlClient;
@@ -125,6 +126,36 @@ namespace MascotGirlClient.Tests
             Assert.Same(target, ui.RawVideo.TargetRenderer.material.mainTexture);
         }
 
+        [Fact]
+        public void VideoEndsWithThePipeAndKeepsTheLastWholeFrame()
+        {
+            Player.Start();
+            var viewer = new GameObject("RawVideoViewer").AddComponent<RawVideoViewer>();
+            viewer.TargetTexture = new Texture2D(512, 512, TextureFormat.RGBA32, false);
+            // One whole frame, then a part of one, then the end of the pipe.
+            var reader = new BinaryReader(new MemoryStream(new byte[512 * 512 * 4 + 100]));
+            typeof(RawVideoViewer).GetField("reader_", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(viewer, reader);
+            var receive = new Thread(() => typeof(RawVideoViewer).GetMethod("mainThread", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(viewer, null)) { IsBackground = true };
+            receive.Start();
+            Assert.True(receive.Join(5000));
+            Player.Frame();
+            Assert.Equal(512 * 512 * 4, viewer.TargetTexture.GetRawTextureData().Length);
+        }
+
+        //=============================================================
+        //  音声
+        //=============================================================
+        [Fact]
+        public void AudioDestroyedBeforeItsFirstBlockLetsGo()
+        {
+            _ = server_.Value;
+            var audio = new GameObject("RawAudio").AddComponent<RawAudio>();
+            audio.StartPlayer();
+            var destroy = new Thread(() => UnityEngine.Object.Destroy(audio.gameObject)) { IsBackground = true };
+            destroy.Start();
+            Assert.True(destroy.Join(5000));
+        }
+
         //=============================================================
         //  会話
         //=============================================================
@@ -182,6 +213,22 @@ namespace MascotGirlClient.Tests
             ui = scene(true);
             Assert.Equal("", ui.HttpUrl);
             Assert.True(talk("restarted"));
+        }
+
+        [Fact]
+        public void RefusedMessageUnlocksTheInput()
+        {
+            var ui = scene(false);
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://localhost:55008/");
+            listener.Start();
+            ui.HttpUrl = "http://localhost:55008";
+            ClientScene.Handle(ui, "refused");
+            var context = listener.GetContext();
+            context.Response.OutputStream.Write("{\"success\":false}"u8);
+            context.Response.Close();
+            listener.Stop();
+            Assert.True(runUntil(() => ui.MessageInputField.interactable));
         }
 
         [Fact]
