@@ -138,21 +138,20 @@ namespace MascotGirlClient
         /// </summary>
         void OnDestroy()
         {
-            // The thread checks this flag between blocks; closing the reader ends a pending read,
-            // so Join does not wait for the server.
+            // The thread checks this flag between blocks; closing the reader first ends a pending
+            // read, so Join does not wait for the server.
             isExit_ = true;
-            if (thread_ != null)
-            {
-                reader_.Close();
-                thread_.Join();
-                thread_ = null;
-            }
-
             if (reader_ != null)
             {
                 reader_.Close();
                 reader_.Dispose();
                 reader_ = null;
+            }
+
+            if (thread_ != null)
+            {
+                thread_.Join();
+                thread_ = null;
             }
         }
 
