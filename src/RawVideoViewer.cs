@@ -39,9 +39,9 @@ namespace MascotGirlClient
                 while (IsRunning)
                 {
                     // One frame is 512 x 512 RGBA pixels, 4 bytes each, for 1,048,576 bytes.
-                    var buf = reader_.ReadBytes(512 * 512 * 4);
+                    var buf = reader_.ReadBytes(VIDEO_SIZE * VIDEO_SIZE * 4);
                     // A short array means the pipe has ended, so no part frame is kept.
-                    if (buf.Length < 512 * 512 * 4) break;
+                    if (buf.Length < VIDEO_SIZE * VIDEO_SIZE * 4) break;
                     // Whole-array swap, so Update always sees a complete frame buffer.
                     buffer_ = buf;
                 }
