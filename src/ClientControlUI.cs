@@ -322,7 +322,7 @@ namespace MascotGirlClient
                     {
                         // The checker is added once to the audio object so its OnAudioFilterRead
                         // sees the played samples.
-                        var check = RawAudioComponent.gameObject.AddComponent<ClientControlCheckAudio>() as ClientControlCheckAudio;
+                        var check = RawAudioComponent.gameObject.AddComponent<ClientControlCheckAudio>();
                         check.ControlUI = this;
                     }
                 }
